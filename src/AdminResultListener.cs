@@ -1,0 +1,114 @@
+using System.Threading;
+using MelveDex.Engine.Core;
+using MelveDex.Engine.Domain;
+using Verifone.Vim.Api.DeviceRequests.Display;
+using Verifone.Vim.Api.DeviceRequests.Input;
+using Verifone.Vim.Api.DeviceRequests.Print;
+using Verifone.Vim.Api.Listeners;
+using Verifone.Vim.Api.Results;
+
+namespace MelveDex.Engine.Plugin.Verifone.Nordic
+{
+    /// <summary>
+    /// Admin (reconciliation) callbacks; success and failure release the DAL's shared semaphore,
+    /// while timeout does not, so a timeout leaves the admin call waiting.
+    /// </summary>
+    class AdminResultListener :
+                IAdminResultListener,
+                IInputRequestListener,
+                IDisplayRequestListener,
+                IPrintRequestListener,
+                ITimeoutListener
+    {
+        SemaphoreSlim signal;
+
+        public string lastReciept;
+
+        public void SetSemaphoreSlim(SemaphoreSlim signal)
+        {
+            this.signal = signal;
+        }
+
+        public void OnSuccess(AdminResult result)
+        {
+            Logger.Log(LoggingLevel.Info, "AdminResultListener.OnSuccess");
+            lastReciept = result.ServiceIdentification.ToString();
+            // Release throws if the semaphore was never set or if it is already at its maximum of
+            // one.
+            signal.Release();
+        }
+
+        public void OnFailure(AdminFailureResult result)
+        {
+            Logger.Log(LoggingLevel.Info, "AdminResultListener.OnFailure");
+            global::Verifone.Vim.Api.Common.FailureErrorType error = result.Error;
+            string additionalReason = result.AdditionalReason;
+            // The error and reason are read but not passed on; the DAL sees a failure only as an
+            // unchanged lastReciept.
+            signal.Release();
+        }
+
+        public void OnDisplayRequest(global::Verifone.Vim.Api.DeviceRequests.Display.DisplayRequestData requestData)
+        {
+            Logger.Log(LoggingLevel.Info, "AdminResultListener.OnDisplayRequest");
+
+            // Only plain-text content is logged; other formats are skipped.
+            foreach (global::Verifone.Vim.Api.DeviceRequests.Display.DisplayOutput p in requestData.DisplayOutput)
+            {
+                var deviceType = p.DeviceType;
+
+                global::Verifone.Vim.Api.DeviceRequests.Display.DisplayContent displayContent = p.Content;
+
+                if (displayContent.Format == global::Verifone.Vim.Api.DeviceRequests.Display.DisplayFormatType.PlainText)
+                {
+                    string text = displayContent.Text.PlainText;
+                    Logger.Log(LoggingLevel.Debug, text);
+                }
+            }
+        }
+
+        public void OnInputRequest(global::Verifone.Vim.Api.DeviceRequests.Input.InputRequestData requestData, global::Verifone.Vim.Api.DeviceRequests.Input.IInputReceiver inputReceiver)
+        {
+            Logger.Log(LoggingLevel.Info, "AdminResultListener.OnInputRequest");
+            var inputType = requestData.InputType;
+            var deviceType = requestData.DeviceType;
+            var defaultInputString = requestData.DefaultInputString;
+            var timeoutInSeconds = requestData.TimeoutInSeconds;
+            var minLength = requestData.MinLength;
+            var maxLength = requestData.MaxLength;
+            var displayOutput = requestData.DisplayOutput;
+            // DisplayOutput is read as a single output here, unlike the list in OnDisplayRequest.
+            var displayDevice = displayOutput.DeviceType;
+            var displayContent = displayOutput.Content;
+
+            if (displayContent.Format == global::Verifone.Vim.Api.DeviceRequests.Display.DisplayFormatType.PlainText)
+            {
+                var text = displayContent.Text.PlainText;
+                Logger.Log(LoggingLevel.Debug, "ReceiptText: " + text);
+            }
+
+            // Every input request is answered with the same fixed text, whatever type or length
+            // limits were asked for.
+            inputReceiver.InputText("1234");
+        }
+
+        public void OnInputRequestAborted(InputRequestAbortedData p0)
+        {
+            Logger.Log(LoggingLevel.Info, "AdminResultListener.OnInputRequestAborted");
+        }
+
+        public void OnPrintRequest(PrintRequestData p0, IPrintReceiver p1)
+        {
+            Logger.Log(LoggingLevel.Info, "AdminResultListener.OnPrintRequest");
+        }
+
+        public void OnTimeout(global::Verifone.Vim.Api.Common.TimeoutReason p0)
+        {
+            // Logs only; the semaphore is not released, so an await in StartAdminServiceAsync
+            // stays blocked.
+            Logger.Log(LoggingLevel.Info, "AdminResultListener.OnTimeout");
+        }
+
+
+    }
+}
