@@ -22,7 +22,6 @@ using Verifone.Vim.Api.Common;
 using Verifone.Vim.Api.Common.Token;
 using Verifone.Vim.Api.DeviceRequests.Display;
 using Verifone.Vim.Api.DeviceRequests.Input;
-using MelveDex.Engine.Domain.Printing;
 using Verifone.Vim.Api.DeviceRequests.Print;
 
 /// <summary>

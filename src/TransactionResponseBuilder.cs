@@ -7,6 +7,7 @@ using MelveDex.Engine.Domain;
 using MelveDex.Engine.Domain.EFT;
 using System.Text.RegularExpressions;
 using Verifone.Vim.Api.Common.Receipt;
+using Receipt = Verifone.Vim.Api.Common.Receipt.Receipt;
 
 namespace MelveDex.Engine.Plugin.Verifone.Nordic
 {
