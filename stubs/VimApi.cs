@@ -1,6 +1,5 @@
 // Stand-in for the terminal library Verifone.Vim.Api, which is not to be had here: the types and members that the
 // plug-in calls, in the namespaces it imports. The terminal behind them is SimulatedTerminal.cs.
-using System;
 using System.Collections.Generic;
 using Verifone.Vim.Api.Common;
 using Verifone.Vim.Api.Common.Receipt;
@@ -114,13 +113,12 @@ namespace Verifone.Vim.Api.Common
         ConnectionError, CardProcessingFailure, AmountOverTheLimit, Complication, UnsupportedMethod, Failed, InvalidRequest, Other
     }
 
-    /// <summary>The ECR's own id of a transaction, with the time it was made.</summary>
+    /// <summary>The ECR's own id of a transaction.</summary>
     public class TransactionId
     {
-        TransactionId(string id) { Id = id; Created = DateTime.Now; }
+        TransactionId(string id) { Id = id; }
 
         public string Id { get; }
-        public DateTime Created { get; }
 
         public static TransactionId CreateNext(string id) => new TransactionId(id);
     }
