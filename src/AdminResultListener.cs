@@ -10,8 +10,8 @@ using Verifone.Vim.Api.Results;
 namespace MelveDex.Engine.Plugin.Verifone.Nordic
 {
     /// <summary>
-    /// Admin (reconciliation) callbacks; success and failure release the DAL's shared semaphore,
-    /// while timeout does not, so a timeout leaves the admin call waiting.
+    /// Admin (reconciliation) callbacks; success, failure and timeout release the DAL's shared
+    /// semaphore.
     /// </summary>
     class AdminResultListener :
                 IAdminResultListener,
@@ -23,6 +23,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         SemaphoreSlim signal;
 
         public string lastReciept;
+        public string Password;
 
         public void SetSemaphoreSlim(SemaphoreSlim signal)
         {
@@ -87,9 +88,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 Logger.Log(LoggingLevel.Debug, "ReceiptText: " + text);
             }
 
-            // Every input request is answered with the same fixed text, whatever type or length
-            // limits were asked for.
-            inputReceiver.InputText("1234");
+            // Every input request is answered with the merchant password from the settings.
+            inputReceiver.InputText(Password);
         }
 
         public void OnInputRequestAborted(InputRequestAbortedData p0)
@@ -104,9 +104,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
 
         public void OnTimeout(global::Verifone.Vim.Api.Common.TimeoutReason p0)
         {
-            // Logs only; the semaphore is not released, so an await in StartAdminServiceAsync
-            // stays blocked.
+            // Released like success and failure, so StartAdminServiceAsync does not stay blocked.
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnTimeout");
+            signal.Release();
         }
 
 

@@ -353,8 +353,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         }
 
         /// <summary>
-        /// Refund: same flow as a purchase, but no cashback, no stored original amounts and no
-        /// fallback breakdown when the response has none.
+        /// Refund: same flow as a purchase, but no cashback and no fallback breakdown when the
+        /// response has none; the requested amounts are stored for a signature check.
         /// </summary>
         public async Task<TransactionResponse> RefundAsync(IVIMRequest request, EFTProgressUpdate ProgressUpdate)
         {
@@ -367,6 +367,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
 
             try
             {
+                // Stored so a signature check of this refund reports its own amounts
+                originalAmountBreakdown = new AmountBreakdown() { TotalAmount = request.TotalAmount, CurrencyCode = request.CurrencyType };
+
                 TransactionId transactionId = TransactionId.CreateNext(request.TransactionId);
 
                 // Set refund parameters
@@ -433,7 +436,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             if (vimListener.VimApi == null)
             {
                 // This check covers only the API; lastTransactionResult is still null if no
-                // transaction has finished in this process, and reading it throws.
+                // transaction has finished in this process, and the terminal refuses the reversal.
                 throw new EAException(EAException.EAErrorCode.NoVimApi, "VimApi is needed to perform this action");
             }
 
@@ -442,8 +445,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 // Set reversal parameters
                 TransactionParameters transactionParameters = new TransactionParameters.ReversalBuilder()
                     .EcrId(request.ECRId)
-                    .TerminalId(lastTransactionResult.TerminalId) // Terminal Id of transaction to be reversed
-                    .TerminalTransactionId(lastTransactionResult.TerminalTransactionId) // Transaction Id of transaction to be reversed
+                    .TerminalId(lastTransactionResult?.TerminalId) // Terminal Id of transaction to be reversed
+                    .TerminalTransactionId(lastTransactionResult?.TerminalTransactionId) // Transaction Id of transaction to be reversed
                     .Amount(request.TotalAmount)
                     .Build();
 
@@ -581,9 +584,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             // Transaction response
             TransactionResponse aTransResponse = transactionResultListener.GetResponse();
 
-            // A missing breakdown or a total of zero or less is replaced with the purchase's
-            // requested amounts; a refund does not set them, so earlier purchase amounts or null
-            // may be returned.
+            // A missing breakdown or a total of zero or less is replaced with the requested
+            // amounts of the purchase or refund.
             if(aTransResponse.AmountBreakdown == null || aTransResponse.AmountBreakdown.TotalAmount <= 0)
             {   
                 aTransResponse.AmountBreakdown = originalAmountBreakdown;
@@ -653,12 +655,17 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         /// Initiates a reconcilliation request
         /// </summary>
         /// <param name="ecrId"></param>
+        /// <param name="password">answers the terminal's input requests</param>
         /// <returns></returns>
-        public async Task<string> StartAdminServiceAsync(string ecrId)
+        public async Task<string> StartAdminServiceAsync(string ecrId, string password)
         {
-            // Runs reconciliation; unlike the other calls there is no VimApi check, so a missing
-            // API surfaces as a wrapped TransactionError.
+            // Runs reconciliation.
             Logger.Log(LoggingLevel.Info, "DAL.StartAdminServiceAsync()");
+
+            if (vimListener.VimApi == null)
+            {
+                throw new EAException(EAException.EAErrorCode.NoVimApi, "VimApi is needed to perform this action");
+            }
 
             try
             {
@@ -670,6 +677,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 // The listener must hold the semaphore before StartAdmin so an early result cannot
                 // be missed.
                 adminResultListener.SetSemaphoreSlim(signal);
+                adminResultListener.Password = password;
                 Logger.Log(LoggingLevel.Warning, string.Format("Signal set: StartAdmin; signal={0}", signal.CurrentCount));
 
                 vimListener.VimApi.StartAdmin(adminParameters, adminResultListener);
@@ -682,8 +690,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             catch(Exception e)
             {
                 Logger.Log(LoggingLevel.Error, e.Message);
-                // Every failure, including a null API, is rewrapped as an EFTException with only
-                // the message kept.
+                // Every failure is rewrapped as an EFTException with only the message kept.
                 throw new EFTException(EFTException.EFTErrorCode.TransactionError, e.Message);
             }
 

@@ -42,7 +42,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
 
         public Task<string> GetLastTransactionRawAsync() => dal.GetLastTransactionRawAsync(Value(SettingType.ID));
 
-        public Task<string> ReconcileAsync() => dal.StartAdminServiceAsync(Value(SettingType.ID));
+        public Task<string> ReconcileAsync() => dal.StartAdminServiceAsync(Value(SettingType.ID), Value(SettingType.Password));
 
         string Value(SettingType type) => settingsService.GetValue(type);
     }

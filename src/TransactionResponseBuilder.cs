@@ -48,9 +48,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             var receipts = result.Receipts;
            
             CreateReceipts(receipts, transactionResponse);
-            // Currency is read from the first receipt's plain text. Receipts must not be null
-            // here, and the first one must have a Text format, or Content.Text may be missing.
-            if(result.Receipts.Count != 0)
+            // Currency is read from the first receipt's plain text when it is a text receipt.
+            // Receipts must not be null here.
+            if(result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
                 transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);
             return transactionResponse;
         }
@@ -95,7 +95,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             var receipts = result.Receipts;
             CreateReceipts(receipts, transactionResponse);
 
-            if (result.Receipts.Count != 0)
+            if (result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
                 transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);
 
             return transactionResponse;
@@ -136,7 +136,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 var receipts = result.Receipts;
                 CreateReceipts(receipts, transactionResponse);
                 
-                if (result.Receipts.Count != 0)
+                if (result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
                     transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);
             }
             else
@@ -172,7 +172,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 var receipts = result.Receipts;
                 CreateReceipts(receipts, transactionResponse);
 
-                if (result.Receipts.Count != 0)
+                if (result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
                     transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);
             }
             return transactionResponse;

@@ -94,6 +94,8 @@ namespace Verifone.Vim.Api
         {
             if (!LoggedIn(parameters.EcrId))
                 listener.OnFailure(new AdminFailureResult { Error = FailureErrorType.InvalidRequest, AdditionalReason = "Not logged in" });
+            else if (Ask(listener, InputType.Password, "Merchant password").Text != MerchantPassword)
+                listener.OnFailure(new AdminFailureResult { Error = FailureErrorType.Failed, AdditionalReason = "Wrong merchant password" });
             else
                 listener.OnSuccess(new AdminResult { ServiceIdentification = parameters.ServiceIdentification });
         });
@@ -114,7 +116,7 @@ namespace Verifone.Vim.Api
                 return;
             listener.OnInputRequestAborted(new InputRequestAbortedData());
             input.Abort();
-            running.Join();
+            running?.Join();
         }
 
         void Transact(TransactionParameters parameters, ITransactionResultListener listener)
@@ -208,7 +210,7 @@ namespace Verifone.Vim.Api
         }
 
         /// <summary>Asks the ECR for an input and waits for the answer, or for Abort.</summary>
-        InputReceiver Ask(ITransactionResultListener listener, InputType type, string prompt)
+        InputReceiver Ask(object listener, InputType type, string prompt)
         {
             var receiver = new InputReceiver();
             var inputListener = (IInputRequestListener)listener;

@@ -148,7 +148,7 @@ namespace Verifone.Vim.Api.Common.Token
 
 namespace Verifone.Vim.Api.Common.Receipt
 {
-    public enum ReceiptFormatType { Text }
+    public enum ReceiptFormatType { Text, Image }
 
     public class ReceiptContent
     {

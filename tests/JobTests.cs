@@ -166,13 +166,17 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Signature_RefusedCancelsThePurchase()
+    public async Task Signature_RefusedCancelsThePurchaseOrRefundWithItsOwnAmount()
     {
         await PausedSignaturePurchase();
 
         var response = await plugin.VerifySignatureAsync(false);
         Assert.Equal(AuthorizationStatus.Cancelled, response.AuthorizationStatus);
         Assert.StartsWith("TransactionCancelled: ", response.EftMessage);
+
+        await plugin.RefundAsync(Request(30), progress.Add);
+        var refund = await plugin.VerifySignatureAsync(false);
+        Assert.Equal((TransactionType.Refund, AuthorizationStatus.Cancelled, 30m), (refund.TransactionType, refund.AuthorizationStatus, refund.AmountBreakdown.TotalAmount));
     }
 
     [Fact]
@@ -230,12 +234,16 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Reconcile_ReturnsTheServiceIdentificationAndNothingNewWhenNotPaired()
+    public async Task Reconcile_ReturnsTheServiceIdentificationAndNothingNewWhenNotPairedOrTheWrongPassword()
     {
         Assert.True(await plugin.UnpairAsync());
         Assert.Null(await plugin.ReconcileAsync());
 
         Assert.True(await plugin.PairAsync());
+        settings.ChangeValue("Password", "9999");
+        Assert.Null(await plugin.ReconcileAsync());
+
+        settings.ChangeValue("Password", "1234");
         Assert.Equal("Reconcile", await plugin.ReconcileAsync());
     }
 }

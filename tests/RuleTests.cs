@@ -69,5 +69,13 @@ public class RuleTests
         Assert.Equal(ReceiptType.Merchant, response.MerchantReceipt.Type);
         Assert.Equal(new[] { "CUSTOMER" }, response.CustomerReceipt.Lines.Select(l => l.Line));
         Assert.Equal((5m, CurrencyCode.DKK), (response.AmountBreakdown.TotalAmount, response.AmountBreakdown.CurrencyCode));
+
+        var imageFirst = builder.BuildSuccessfulTransactionResponse(new TransactionResult
+        {
+            TransactionType = VimTransactionType.Purchase,
+            Receipts = new List<Receipt> { new Receipt { DocumentType = DocumentType.Merchant, Content = new ReceiptContent { Format = ReceiptFormatType.Image } } }
+        });
+        Assert.Equal(new[] { "" }, imageFirst.MerchantReceipt.Lines.Select(l => l.Line));
+        Assert.Equal(CurrencyCode.Unknown, imageFirst.AmountBreakdown.CurrencyCode);
     }
 }
