@@ -22,7 +22,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
     {
         SemaphoreSlim signal;
 
-        public string lastReciept;
+        public string lastServiceIdentification;
         public string Password;
 
         public void SetSemaphoreSlim(SemaphoreSlim signal)
@@ -33,7 +33,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         public void OnSuccess(AdminResult result)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnSuccess");
-            lastReciept = result.ServiceIdentification.ToString();
+            lastServiceIdentification = result.ServiceIdentification.ToString();
             // Release throws if the semaphore was never set or if it is already at its maximum of
             // one.
             signal.Release();
@@ -45,7 +45,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             global::Verifone.Vim.Api.Common.FailureErrorType error = result.Error;
             string additionalReason = result.AdditionalReason;
             // The error and reason are read but not passed on; the DAL sees a failure only as an
-            // unchanged lastReciept.
+            // unchanged lastServiceIdentification.
             signal.Release();
         }
 
@@ -54,11 +54,11 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnDisplayRequest");
 
             // Only plain-text content is logged; other formats are skipped.
-            foreach (global::Verifone.Vim.Api.DeviceRequests.Display.DisplayOutput p in requestData.DisplayOutput)
+            foreach (global::Verifone.Vim.Api.DeviceRequests.Display.DisplayOutput output in requestData.DisplayOutput)
             {
-                var deviceType = p.DeviceType;
+                var deviceType = output.DeviceType;
 
-                global::Verifone.Vim.Api.DeviceRequests.Display.DisplayContent displayContent = p.Content;
+                global::Verifone.Vim.Api.DeviceRequests.Display.DisplayContent displayContent = output.Content;
 
                 if (displayContent.Format == global::Verifone.Vim.Api.DeviceRequests.Display.DisplayFormatType.PlainText)
                 {
@@ -92,17 +92,17 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             inputReceiver.InputText(Password);
         }
 
-        public void OnInputRequestAborted(InputRequestAbortedData p0)
+        public void OnInputRequestAborted(InputRequestAbortedData data)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnInputRequestAborted");
         }
 
-        public void OnPrintRequest(PrintRequestData p0, IPrintReceiver p1)
+        public void OnPrintRequest(PrintRequestData requestData, IPrintReceiver printReceiver)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnPrintRequest");
         }
 
-        public void OnTimeout(global::Verifone.Vim.Api.Common.TimeoutReason p0)
+        public void OnTimeout(global::Verifone.Vim.Api.Common.TimeoutReason reason)
         {
             // Released like success and failure, so StartAdminServiceAsync does not stay blocked.
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnTimeout");

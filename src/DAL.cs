@@ -217,9 +217,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         /// <summary>
         /// logout from the Nordic app
         /// </summary>
-        /// <param name="ercId"></param>
+        /// <param name="ecrId"></param>
         /// <returns></returns>
-        public async Task<bool> Logout(string ercId)
+        public async Task<bool> Logout(string ecrId)
         {
             if (vimListener.VimApi == null)
             {
@@ -230,7 +230,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             {
                 // Set logout parameters 
                 LogoutParameters logoutParameters = new LogoutParameters.Builder()
-                .EcrId(ercId)
+                .EcrId(ecrId)
                 .Build();
 
                 // Signal process to wait until login has completed - signal will be released by listener
@@ -694,9 +694,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 throw new EFTException(EFTException.EFTErrorCode.TransactionError, e.Message);
             }
 
-            // Holds the service identification of the last success, not receipt text; after a
-            // failure it keeps the previous value, or null.
-            return adminResultListener.lastReciept;
+            // The service identification of the last success; after a failure it keeps the
+            // previous value, or null.
+            return adminResultListener.lastServiceIdentification;
         }
 
         /// <summary>
