@@ -1,6 +1,7 @@
 using System.Threading;
 using MelveDex.Engine.Core;
 using MelveDex.Engine.Domain;
+using Verifone.Vim.Api.Common;
 using Verifone.Vim.Api.DeviceRequests.Display;
 using Verifone.Vim.Api.DeviceRequests.Input;
 using Verifone.Vim.Api.DeviceRequests.Print;
@@ -42,25 +43,25 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         public void OnFailure(AdminFailureResult result)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnFailure");
-            global::Verifone.Vim.Api.Common.FailureErrorType error = result.Error;
+            FailureErrorType error = result.Error;
             string additionalReason = result.AdditionalReason;
             // The error and reason are read but not passed on; the DAL sees a failure only as an
             // unchanged lastServiceIdentification.
             signal.Release();
         }
 
-        public void OnDisplayRequest(global::Verifone.Vim.Api.DeviceRequests.Display.DisplayRequestData requestData)
+        public void OnDisplayRequest(DisplayRequestData requestData)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnDisplayRequest");
 
             // Only plain-text content is logged; other formats are skipped.
-            foreach (global::Verifone.Vim.Api.DeviceRequests.Display.DisplayOutput output in requestData.DisplayOutput)
+            foreach (DisplayOutput output in requestData.DisplayOutput)
             {
                 var deviceType = output.DeviceType;
 
-                global::Verifone.Vim.Api.DeviceRequests.Display.DisplayContent displayContent = output.Content;
+                DisplayContent displayContent = output.Content;
 
-                if (displayContent.Format == global::Verifone.Vim.Api.DeviceRequests.Display.DisplayFormatType.PlainText)
+                if (displayContent.Format == DisplayFormatType.PlainText)
                 {
                     string text = displayContent.Text.PlainText;
                     Logger.Log(LoggingLevel.Debug, text);
@@ -68,7 +69,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             }
         }
 
-        public void OnInputRequest(global::Verifone.Vim.Api.DeviceRequests.Input.InputRequestData requestData, global::Verifone.Vim.Api.DeviceRequests.Input.IInputReceiver inputReceiver)
+        public void OnInputRequest(InputRequestData requestData, IInputReceiver inputReceiver)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnInputRequest");
             var inputType = requestData.InputType;
@@ -82,7 +83,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             var displayDevice = displayOutput.DeviceType;
             var displayContent = displayOutput.Content;
 
-            if (displayContent.Format == global::Verifone.Vim.Api.DeviceRequests.Display.DisplayFormatType.PlainText)
+            if (displayContent.Format == DisplayFormatType.PlainText)
             {
                 var text = displayContent.Text.PlainText;
                 Logger.Log(LoggingLevel.Debug, "ReceiptText: " + text);
@@ -102,7 +103,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnPrintRequest");
         }
 
-        public void OnTimeout(global::Verifone.Vim.Api.Common.TimeoutReason reason)
+        public void OnTimeout(TimeoutReason reason)
         {
             // Released like success and failure, so StartAdminServiceAsync does not stay blocked.
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnTimeout");

@@ -8,6 +8,8 @@ using MelveDex.Engine.Domain.EFT;
 using System.Text.RegularExpressions;
 using Verifone.Vim.Api.Common.Receipt;
 using Receipt = Verifone.Vim.Api.Common.Receipt.Receipt;
+using DocumentType = Verifone.Vim.Api.Common.DocumentType;
+using FailureErrorType = Verifone.Vim.Api.Common.FailureErrorType;
 
 namespace MelveDex.Engine.Plugin.Verifone.Nordic
 {
@@ -247,17 +249,17 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                     Logger.Log(LoggingLevel.InfoBlock, "ReceiptText: " + receiptText);
                 }
 
-                if (docType == global::Verifone.Vim.Api.Common.DocumentType.Merchant)
+                if (docType == DocumentType.Merchant)
                     transactionResponse.MerchantReceipt = CreateReceipt(docType, receiptText, ReceiptService.CheckIfMandatoryToPrintMerchantReceipt(transactionResponse));
                 else
                     transactionResponse.CustomerReceipt = CreateReceipt(docType, receiptText, ReceiptService.CheckIfMandatoryToPrintCustomerReceipt(transactionResponse));
             }
         }
 
-        public Domain.EFT.Receipt CreateReceipt(global::Verifone.Vim.Api.Common.DocumentType documentType , string plainTextReceipt, bool mandatory)
+        public Domain.EFT.Receipt CreateReceipt(DocumentType documentType , string plainTextReceipt, bool mandatory)
         {
             ReceiptType type = ReceiptType.Customer;
-            if (documentType.Equals(global::Verifone.Vim.Api.Common.DocumentType.Merchant))
+            if (documentType.Equals(DocumentType.Merchant))
             {
                 type = ReceiptType.Merchant;
             }
@@ -297,32 +299,32 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
 
             return CurrencyCode.Unknown;
         }
-        private void ErrorTypeCheck(global::Verifone.Vim.Api.Common.FailureErrorType errorType, TransactionResponse transactionResponse)
+        private void ErrorTypeCheck(FailureErrorType errorType, TransactionResponse transactionResponse)
         {
             // Going offline or being referred counts as a completed exchange with a decline, so
             // the result is Successfull and not Error.
-            if (errorType == global::Verifone.Vim.Api.Common.FailureErrorType.UnableToGoOnline || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.ReferralRequested)
+            if (errorType == FailureErrorType.UnableToGoOnline || errorType == FailureErrorType.ReferralRequested)
             {
                 transactionResponse.ResultCode = ResultCode.Successfull;
                 transactionResponse.AuthorizationStatus = AuthorizationStatus.Declined;
             }
-            else if (errorType == global::Verifone.Vim.Api.Common.FailureErrorType.TransactionCancelled
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.CancellationRequestExpired
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.CancellationRequestWasRejected
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.ConflictingAmounts
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.Aborted)
+            else if (errorType == FailureErrorType.TransactionCancelled
+                || errorType == FailureErrorType.CancellationRequestExpired
+                || errorType == FailureErrorType.CancellationRequestWasRejected
+                || errorType == FailureErrorType.ConflictingAmounts
+                || errorType == FailureErrorType.Aborted)
             {
                 transactionResponse.ResultCode = ResultCode.Successfull;
                 transactionResponse.AuthorizationStatus = AuthorizationStatus.Cancelled;
             }
-            else if (errorType == global::Verifone.Vim.Api.Common.FailureErrorType.ConnectionError
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.CardProcessingFailure
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.AmountOverTheLimit
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.Complication
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.UnsupportedMethod
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.Failed
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.InvalidRequest
-                || errorType == global::Verifone.Vim.Api.Common.FailureErrorType.Other)
+            else if (errorType == FailureErrorType.ConnectionError
+                || errorType == FailureErrorType.CardProcessingFailure
+                || errorType == FailureErrorType.AmountOverTheLimit
+                || errorType == FailureErrorType.Complication
+                || errorType == FailureErrorType.UnsupportedMethod
+                || errorType == FailureErrorType.Failed
+                || errorType == FailureErrorType.InvalidRequest
+                || errorType == FailureErrorType.Other)
             {
                 transactionResponse.ResultCode = ResultCode.Error;
                 transactionResponse.AuthorizationStatus = AuthorizationStatus.TransationError;
