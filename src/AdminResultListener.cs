@@ -43,10 +43,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         public void OnFailure(AdminFailureResult result)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnFailure");
-            FailureErrorType error = result.Error;
-            string additionalReason = result.AdditionalReason;
-            // The error and reason are read but not passed on; the DAL sees a failure only as an
-            // unchanged lastServiceIdentification.
+            // The error and reason are not passed on; the DAL sees a failure only as an unchanged
+            // lastServiceIdentification.
             signal.Release();
         }
 
@@ -57,8 +55,6 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             // Only plain-text content is logged; other formats are skipped.
             foreach (DisplayOutput output in requestData.DisplayOutput)
             {
-                var deviceType = output.DeviceType;
-
                 DisplayContent displayContent = output.Content;
 
                 if (displayContent.Format == DisplayFormatType.PlainText)
@@ -72,15 +68,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         public void OnInputRequest(InputRequestData requestData, IInputReceiver inputReceiver)
         {
             Logger.Log(LoggingLevel.Info, "AdminResultListener.OnInputRequest");
-            var inputType = requestData.InputType;
-            var deviceType = requestData.DeviceType;
-            var defaultInputString = requestData.DefaultInputString;
-            var timeoutInSeconds = requestData.TimeoutInSeconds;
-            var minLength = requestData.MinLength;
-            var maxLength = requestData.MaxLength;
             var displayOutput = requestData.DisplayOutput;
             // DisplayOutput is read as a single output here, unlike the list in OnDisplayRequest.
-            var displayDevice = displayOutput.DeviceType;
             var displayContent = displayOutput.Content;
 
             if (displayContent.Format == DisplayFormatType.PlainText)

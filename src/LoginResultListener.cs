@@ -26,12 +26,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         {
             Logger.Log(LoggingLevel.Info, "LoginResultListener.OnSuccess");
 
-            // Terminal details are read but only the global status is logged.
-            var softwareManufacturer = result.TerminalSoftwareManufacturer;
-            var softwareName = result.TerminalSoftwareName;
-            var softwareVersion = result.TerminalSoftwareVersion;
-            var serialNumber = result.TerminalSerialNumber;
-            var capabilities = result.TerminalCapabilities;
+            // Of the terminal details, only the global status is logged.
             var globalStatus = result.TerminalGlobalStatus;
 
             Logger.Log(LoggingLevel.Warning, "Pairing successfull: ");

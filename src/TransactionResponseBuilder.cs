@@ -47,9 +47,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 transactionResponse.MaskedCardNumber = result.PaymentInstrumentData.CardData.MaskedPan;
                 transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
             }
-            var receipts = result.Receipts;
-           
-            CreateReceipts(receipts, transactionResponse);
+            CreateReceipts(result.Receipts, transactionResponse);
             // Currency is read from the first receipt's plain text when it is a text receipt.
             // Receipts must not be null here.
             if(result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
@@ -94,8 +92,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 transactionResponse.MaskedCardNumber = result.PaymentInstrumentData.CardData.MaskedPan;
                 transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
             }
-            var receipts = result.Receipts;
-            CreateReceipts(receipts, transactionResponse);
+            CreateReceipts(result.Receipts, transactionResponse);
 
             if (result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
                 transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);
@@ -135,8 +132,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                     transactionResponse.MaskedCardNumber = result.PaymentInstrumentData.CardData.MaskedPan;
                     transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
                 }
-                var receipts = result.Receipts;
-                CreateReceipts(receipts, transactionResponse);
+                CreateReceipts(result.Receipts, transactionResponse);
                 
                 if (result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
                     transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);
@@ -171,8 +167,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                     transactionResponse.MaskedCardNumber = result.PaymentInstrumentData.CardData.MaskedPan;
                     transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
                 }
-                var receipts = result.Receipts;
-                CreateReceipts(receipts, transactionResponse);
+                CreateReceipts(result.Receipts, transactionResponse);
 
                 if (result.Receipts.Count != 0 && result.Receipts[0].Content.Format == ReceiptFormatType.Text)
                     transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);

@@ -57,15 +57,7 @@ namespace Verifone.Vim.Api
                 return;
             }
             lock (gate) loggedInEcrId = parameters.EcrId;
-            listener.OnSuccess(new LoginResult
-            {
-                TerminalSoftwareManufacturer = "Simulation",
-                TerminalSoftwareName = Information.Model,
-                TerminalSoftwareVersion = Information.SoftwareVersion,
-                TerminalSerialNumber = Information.SerialNumber,
-                TerminalCapabilities = parameters.EcrCapabilities,
-                TerminalGlobalStatus = TerminalGlobalStatus.Ok
-            });
+            listener.OnSuccess(new LoginResult { TerminalGlobalStatus = TerminalGlobalStatus.Ok });
         });
 
         public void Logout(LogoutParameters parameters, ILogoutResultListener listener) => OnOwnThread(() =>
@@ -218,9 +210,6 @@ namespace Verifone.Vim.Api
             inputListener.OnInputRequest(new InputRequestData
             {
                 InputType = type,
-                DeviceType = DeviceType.CashierDisplay,
-                DefaultInputString = string.Empty,
-                MaxLength = type == InputType.Password ? 8 : 0,
                 DisplayOutput = Output(prompt)
             }, receiver);
             receiver.Answered.Wait();
@@ -233,7 +222,6 @@ namespace Verifone.Vim.Api
 
         static DisplayOutput Output(string text) => new DisplayOutput
         {
-            DeviceType = DeviceType.CashierDisplay,
             Content = new DisplayContent { Format = DisplayFormatType.PlainText, Text = new TextContent { PlainText = text } }
         };
 

@@ -308,11 +308,6 @@ namespace Verifone.Vim.Api.Results
 {
     public class LoginResult
     {
-        public string TerminalSoftwareManufacturer { get; set; }
-        public string TerminalSoftwareName { get; set; }
-        public string TerminalSoftwareVersion { get; set; }
-        public string TerminalSerialNumber { get; set; }
-        public List<EcrCapabilitiesType> TerminalCapabilities { get; set; }
         public TerminalGlobalStatus TerminalGlobalStatus { get; set; }
     }
 
@@ -422,7 +417,6 @@ namespace Verifone.Vim.Api.Listeners
 
 namespace Verifone.Vim.Api.DeviceRequests.Display
 {
-    public enum DeviceType { CashierDisplay }
     public enum DisplayFormatType { PlainText }
 
     public class DisplayContent
@@ -433,7 +427,6 @@ namespace Verifone.Vim.Api.DeviceRequests.Display
 
     public class DisplayOutput
     {
-        public DeviceType DeviceType { get; set; }
         public DisplayContent Content { get; set; }
     }
 
@@ -452,11 +445,6 @@ namespace Verifone.Vim.Api.DeviceRequests.Input
     public class InputRequestData
     {
         public InputType InputType { get; set; }
-        public DeviceType DeviceType { get; set; }
-        public string DefaultInputString { get; set; }
-        public int TimeoutInSeconds { get; set; }
-        public int MinLength { get; set; }
-        public int MaxLength { get; set; }
         public DisplayOutput DisplayOutput { get; set; }
     }
 
